@@ -58,6 +58,11 @@ namespace LanroRo
         }
         private void ConfigureDependentService(bool isInstall)
         {
+            string _AVDMUtilFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "MantraAVDMUtilIris.exe");
+            using (Microsoft.Win32.RegistryKey runKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run"))
+            {
+                runKey.SetValue("MantraAVDMUtilIris", "\"" + _AVDMUtilFilePath + "\"");
+            }
         }
 
         public void WriteLog(string log)
