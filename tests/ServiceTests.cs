@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
@@ -34,7 +33,7 @@ namespace LanroRo.Tests
 
         static Process[] Utilities()
         {
-            return Process.GetProcesses().Where(p => p.ProcessName == "MantraAVDMUtilIris").ToArray();
+            return Process.GetProcessesByName("MantraAVDMUtilIris");
         }
 
         static string Status()
