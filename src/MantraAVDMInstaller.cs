@@ -250,6 +250,7 @@ namespace LanroRo
                         Thread th = new Thread(() =>
                         {
                             timer_Tick(null);
+                            StartTimer(1);
 
                         });
                         th.IsBackground = true;
@@ -318,15 +319,18 @@ namespace LanroRo
         #region SetServicePermissions
         public void SetServicePermissions(string service)
         {
+            ServiceController sc = null;
+            SafeHandle serviceHandle = null;
             try
             {
-                ServiceController sc = new ServiceController(service, ".");
+                sc = new ServiceController(service, ".");
                 ServiceControllerStatus status = sc.Status;
+                serviceHandle = sc.ServiceHandle;
 
                 byte[] psd = new byte[0];
                 uint bufSizeNeeded;
 
-                bool ok = QueryServiceObjectSecurity(sc.ServiceHandle, SecurityInfos.DiscretionaryAcl, psd, 0, out bufSizeNeeded);
+                bool ok = QueryServiceObjectSecurity(serviceHandle, SecurityInfos.DiscretionaryAcl, psd, 0, out bufSizeNeeded);
 
                 if (!ok)
                 {
@@ -335,7 +339,7 @@ namespace LanroRo
                     {
                         // expected; now we know bufsize
                         psd = new byte[bufSizeNeeded];
-                        ok = QueryServiceObjectSecurity(sc.ServiceHandle, SecurityInfos.DiscretionaryAcl, psd, bufSizeNeeded, out bufSizeNeeded);
+                        ok = QueryServiceObjectSecurity(serviceHandle, SecurityInfos.DiscretionaryAcl, psd, bufSizeNeeded, out bufSizeNeeded);
                     }
                     else
                     {
@@ -360,7 +364,7 @@ namespace LanroRo
                 byte[] output = new byte[ss.BinaryLength];
                 ss.GetBinaryForm(output, 0);
 
-                ok = SetServiceObjectSecurity(sc.ServiceHandle, SecurityInfos.DiscretionaryAcl, output);
+                ok = SetServiceObjectSecurity(serviceHandle, SecurityInfos.DiscretionaryAcl, output);
 
                 if (!ok)
                 {
@@ -370,6 +374,11 @@ namespace LanroRo
             catch
             {
 
+            }
+            finally
+            {
+                if (serviceHandle != null) serviceHandle.Dispose();
+                if (sc != null) sc.Dispose();
             }
         }
         [DllImport("advapi32.dll", SetLastError = true)]

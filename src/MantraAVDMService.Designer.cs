@@ -6,6 +6,8 @@ namespace LanroRo
         #region  timer
         private System.Threading.Timer timer = null;
         private System.Threading.Timer timerPolicyCheck = null;
+        private readonly object timerLock = new object();
+        private bool stopped = false;
         #endregion
         protected override void Dispose(bool disposing)
         {

@@ -18,6 +18,7 @@ namespace LanroRo
         {
             try
             {
+                stopped = false;
                 this.KillPreviousProcess();
                 this.StartDependentService();
                 Thread.Sleep(5000);
@@ -48,6 +49,7 @@ namespace LanroRo
             }
             finally
             {
+                lock (timerLock) stopped = true;
                 StopTimer();
                 StopTimerPolicyCheck();
                 GC.Collect();
@@ -97,6 +99,7 @@ namespace LanroRo
                         Thread th = new Thread(() =>
                         {
                             timer_Tick(null);
+                            StartTimer(1);
 
                         });
                         th.IsBackground = true;
@@ -106,8 +109,12 @@ namespace LanroRo
                     {
                         int _SecInt = 60000;/*1-Min*/
                         int _ActInterval = _Interval <= _SecInt ? _SecInt : _Interval;
-                        timer = new System.Threading.Timer(new
-                      System.Threading.TimerCallback(timer_Tick), null, _ActInterval, _ActInterval);
+                        lock (timerLock)
+                        {
+                            if (!stopped)
+                                timer = new System.Threading.Timer(new
+                              System.Threading.TimerCallback(timer_Tick), null, _ActInterval, _ActInterval);
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -181,8 +188,12 @@ namespace LanroRo
                 {
                     int _SecInt = 900000;/*15-Min*/
                     int _ActInterval = _Interval <= _SecInt ? _SecInt : _Interval;
-                    timerPolicyCheck = new System.Threading.Timer(new
-                  System.Threading.TimerCallback(TimerPolicyCheck_Tick), null, _ActInterval, _ActInterval);
+                    lock (timerLock)
+                    {
+                        if (!stopped)
+                            timerPolicyCheck = new System.Threading.Timer(new
+                          System.Threading.TimerCallback(TimerPolicyCheck_Tick), null, _ActInterval, _ActInterval);
+                    }
                 }
             }
             catch (Exception ex)
