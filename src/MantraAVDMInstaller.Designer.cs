@@ -37,7 +37,7 @@ namespace LanroRo
             this.spiAVDMInstaller});
             this.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.MantraAVDMInstaller_AfterInstall);
             this.BeforeUninstall += new System.Configuration.Install.InstallEventHandler(this.MantraAVDMInstaller_BeforeUninstall);
-            this.AfterUninstall += new System.Configuration.Install.InstallEventHandler(this.spiAVDMInstaller_AfterUninstall);
+            this.AfterUninstall += new System.Configuration.Install.InstallEventHandler(this.MantraAVDMInstaller_AfterUninstall);
 
         }
 

@@ -45,7 +45,7 @@ namespace LanroRo
             catch { }
         }
 
-        private void spiAVDMInstaller_AfterUninstall(object sender, InstallEventArgs e)
+        private void MantraAVDMInstaller_AfterUninstall(object sender, InstallEventArgs e)
         {
             try
             {
