@@ -49,10 +49,7 @@ namespace LanroRo
         {
             try
             {
-                ThreadStart threadStart = new ThreadStart(RemoveDllsAfterUnInstall);
-                Thread thread = new Thread(threadStart);
-
-                thread.Start();
+                new Thread(RemoveDllsAfterUnInstall).Start();
             }
             catch (Exception) { }
         }
@@ -69,9 +66,7 @@ namespace LanroRo
         {
             try
             {
-                string sPath = "";
-                sPath = System.IO.Path.GetTempPath();
-                sPath = System.IO.Path.GetTempPath().EndsWith("/") ? Path.GetTempPath() : Path.GetTempPath() + "/";
+                string sPath = System.IO.Path.GetTempPath().EndsWith("/") ? Path.GetTempPath() : Path.GetTempPath() + "/";
                 sPath = sPath + "EvdeVo";
 
                 string filename = "/" + DateTime.Now.ToString("yyyyMMddHH") + ".txt";
