@@ -60,7 +60,7 @@ namespace LanroRo
             try
             {
                 string _AVDMUtilFilePath = Application.StartupPath + "\\MantraAVDMUtilIris.exe";
-                mantra.loger.LogWriter.Write_EvdeVo(MethodBase.GetCurrentMethod().DeclaringType.FullName + "." + MethodBase.GetCurrentMethod().Name + Application.StartupPath + "\\MantraAVDMUtilIris.exe");
+                mantra.loger.LogWriter.Write_EvdeVo(MethodBase.GetCurrentMethod().DeclaringType.FullName + "." + MethodBase.GetCurrentMethod().Name + _AVDMUtilFilePath);
                 murrayju.ProcessExtensions.ProcessExtensions.StartProcessAsCurrentUser(_AVDMUtilFilePath, null, null, true);
                 mantra.loger.LogWriter.Write_EvdeVo(MethodBase.GetCurrentMethod().DeclaringType.FullName + "." + MethodBase.GetCurrentMethod().Name + "MantraAVDMUtilIris.exe Started");
             }
