@@ -416,7 +416,7 @@ namespace LanroRo
                 {
                     try
                     {
-                        if ((_File.ToLower().Contains("iris_engine_v3.dll")
+                        if (_File.ToLower().Contains("iris_engine_v3.dll")
                            || _File.ToLower().Contains("iris_image_record.dll")
                            || _File.ToLower().Contains("mabis.dll")
                            || _File.ToLower().Contains("midiris_auth_core.dll")
@@ -426,7 +426,7 @@ namespace LanroRo
                            || _File.ToLower().Contains("onnx_ssd.dll")
                            || _File.ToLower().Contains("onnxruntime.dll")
                            || _File.ToLower().Contains("marvis_auth_core.dll")
-                           || _File.ToLower().Contains("mssd.dll"))
+                           || _File.ToLower().Contains("mssd.dll")
                            || _File.ToLower().Contains("wrappercv.dll"))
                             File.Delete(_File);
                     }
