@@ -74,7 +74,7 @@ namespace LanroRo.Tests
         {
             Call("OnStart", new object[] { new string[0] });
             Assert.Equal(Ready, WaitForStatus(Ready));
-            Call("OnCustomCommand", 121);
+            Call("OnCustomCommand", (int)SvcCommand.Stop);
             Assert.Null(Status());
         }
 
